@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Azure;
 using Azure.Storage;
 using Azure.Storage.Blobs;
@@ -52,13 +53,13 @@ namespace BlobDrop.Tests
 
             Assert.Equal(0, Run(folder, args).ExitCode);
             BlobContainerClient container = GetContainer(folder);
-            Assert.Equal(new Dictionary<string, string> { { "a.txt", "a" }, { "c.txt", "c" }, { "sub/b.txt", "b" } }, ReadBlobs(container));
+            Assert.Equal("a.txt=a c.txt=c sub/b.txt=b", ReadBlobs(container));
             ETag unchanged = container.GetBlobClient("c.txt").GetProperties().Value.ETag;
 
             File.WriteAllText(Path.Combine(folder, "a.txt"), "changed");
             File.Delete(Path.Combine(folder, "sub", "b.txt"));
             Assert.Equal(0, Run(folder, args).ExitCode);
-            Assert.Equal(new Dictionary<string, string> { { "a.txt", "changed" }, { "c.txt", "c" } }, ReadBlobs(container));
+            Assert.Equal("a.txt=changed c.txt=c", ReadBlobs(container));
             Assert.Equal(unchanged, container.GetBlobClient("c.txt").GetProperties().Value.ETag);
         }
 
@@ -71,7 +72,7 @@ namespace BlobDrop.Tests
             File.WriteAllText(Path.Combine(workingFolder, "drop", name), "from config");
 
             Assert.Equal(0, Run(workingFolder, "-s").ExitCode);
-            Assert.Equal("from config", ReadBlobs(GetContainer("drop"))[name]);
+            Assert.Contains(name + "=from config", ReadBlobs(GetContainer("drop")));
         }
 
         [Fact]
@@ -92,6 +93,51 @@ namespace BlobDrop.Tests
             }
         }
 
+        [Fact]
+        public void RunUploadsAndDeletesWhatChangesUntilEnter()
+        {
+            string folder = CreateFolder();
+            Directory.CreateDirectory(Path.Combine(folder, "sub"));
+            BlobContainerClient container = GetContainer(folder);
+            using (Process process = StartProgram(folder, "-r", folder, AccountName, AccountKey))
+            {
+                while (!process.StandardOutput.ReadLine().StartsWith("Watching"))
+                {
+                }
+
+                File.WriteAllText(Path.Combine(folder, "a.txt"), "a");
+                File.WriteAllText(Path.Combine(folder, "sub", "b.txt"), "b");
+                WaitForBlobs(container, "a.txt=a sub/b.txt=b");
+
+                File.Delete(Path.Combine(folder, "a.txt"));
+                WaitForBlobs(container, "sub/b.txt=b");
+
+                process.StandardInput.WriteLine();
+                Assert.True(process.WaitForExit(30000));
+                Assert.Equal(0, process.ExitCode);
+            }
+        }
+
+        private static void WaitForBlobs(BlobContainerClient container, string expected)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    if (ReadBlobs(container) == expected)
+                    {
+                        break;
+                    }
+                }
+                catch (RequestFailedException)
+                {
+                    // a blob deleted between listing and reading
+                }
+                Thread.Sleep(200);
+            }
+            Assert.Equal(expected, ReadBlobs(container));
+        }
+
         private static string CreateFolder()
         {
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "blobdrop-" + Guid.NewGuid().ToString("N"))).FullName;
@@ -103,14 +149,17 @@ namespace BlobDrop.Tests
                                            new StorageSharedKeyCredential(AccountName, AccountKey));
         }
 
-        private static Dictionary<string, string> ReadBlobs(BlobContainerClient container)
+        /// <summary>
+        /// the container's blobs as "name=content", in name order
+        /// </summary>
+        private static string ReadBlobs(BlobContainerClient container)
         {
-            Dictionary<string, string> blobs = new Dictionary<string, string>();
+            List<string> blobs = new List<string>();
             foreach (BlobItem item in container.GetBlobs())
             {
-                blobs[item.Name] = container.GetBlobClient(item.Name).DownloadContent().Value.Content.ToString();
+                blobs.Add(item.Name + "=" + container.GetBlobClient(item.Name).DownloadContent().Value.Content);
             }
-            return blobs;
+            return string.Join(" ", blobs);
         }
 
         private static Process StartProgram(string workingFolder, params string[] args)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
@@ -24,6 +25,9 @@ namespace Nordetra.BlobDrop
         private string blobEndpoint;
         private bool consoleOutput;
         private BlobContainerClient container;
+        private FileSystemWatcher watcher;
+        private BlockingCollection<BlobTask> tasks;
+        private Thread worker;
 
         /// <summary>
         /// takes the drop folder and storage account from the app.config settings
@@ -49,7 +53,8 @@ namespace Nordetra.BlobDrop
         }
 
         /// <summary>
-        /// opens the storage account and makes sure the container exists; returns false when that fails
+        /// opens the storage account, makes sure the container exists and starts watching the drop
+        /// folder; returns false when that fails
         /// </summary>
         public bool Start()
         {
@@ -60,16 +65,24 @@ namespace Nordetra.BlobDrop
 
             try
             {
-                if (!Directory.Exists(folder))
-                {
-                    throw new DirectoryNotFoundException("drop folder not found: " + folder);
-                }
-
+                // throws when the folder does not exist
+                watcher = new FileSystemWatcher(folder);
                 BlobServiceClient service = new BlobServiceClient(new Uri(string.Format(blobEndpoint, accountName)),
                                                                   new StorageSharedKeyCredential(accountName, accountKey));
                 BlobContainerClient client = service.GetBlobContainerClient(new DirectoryInfo(folder).Name.ToLower());
                 client.CreateIfNotExists();
                 container = client;
+
+                tasks = new BlockingCollection<BlobTask>();
+                worker = new Thread(RunQueuedTasks);
+                worker.Start();
+                watcher.IncludeSubdirectories = true;
+                watcher.Created += OnChanged;
+                watcher.Changed += OnChanged;
+                watcher.Deleted += OnChanged;
+                watcher.Renamed += OnRenamed;
+                watcher.EnableRaisingEvents = true;
+                WriteLine("Watching " + folder);
                 return true;
             }
             catch (Exception ex)
@@ -108,11 +121,50 @@ namespace Nordetra.BlobDrop
         }
 
         /// <summary>
-        /// ends what Start started
+        /// stops watching and returns once the tasks already queued have run
         /// </summary>
         public void Stop()
         {
+            watcher.Dispose();
+            tasks.CompleteAdding();
+            worker.Join();
             container = null;
+        }
+
+        private void OnChanged(object sender, FileSystemEventArgs e)
+        {
+            if (e.ChangeType == WatcherChangeTypes.Deleted)
+            {
+                tasks.Add(CreateTask("delete", e.FullPath));
+            }
+            else if (File.Exists(e.FullPath))
+            {
+                tasks.Add(CreateTask("upload", e.FullPath));
+            }
+        }
+
+        private void OnRenamed(object sender, RenamedEventArgs e)
+        {
+            tasks.Add(CreateTask("delete", e.OldFullPath));
+            OnChanged(sender, e);
+        }
+
+        /// <summary>
+        /// the background worker: runs the queued tasks in order, reporting and dropping each whose retries run out
+        /// </summary>
+        private void RunQueuedTasks()
+        {
+            foreach (BlobTask task in tasks.GetConsumingEnumerable())
+            {
+                try
+                {
+                    RunTask(task);
+                }
+                catch (Exception ex)
+                {
+                    WriteLine(task.Action + " " + task.ContainerName + "/" + task.BlobName + " failed: " + ex.Message);
+                }
+            }
         }
 
         private BlobTask CreateTask(string action, string filePath)
