@@ -134,7 +134,7 @@ namespace BlobDropConsole
                 Console.ForegroundColor = ConsoleColor.White;
 
                 // Help exits here, so BlobDrop is never constructed when only help was asked for.
-                System.Environment.Exit(0);
+                Environment.Exit(0);
             }
             
             // set up BlobDrop class
